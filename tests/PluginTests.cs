@@ -52,11 +52,8 @@ public class PluginTests
         return gameObject.AddComponent<T>();
     }
 
-    private static BreakableFloor Floor(string room)
-    {
-        if (room == null) return Add<BreakableFloor>("Planks", level);
-        return Add<BreakableFloor>("Planks", Add<Module>(room + "(Clone)", level).gameObject);
-    }
+    private static BreakableFloor Floor(string room) =>
+        Add<BreakableFloor>("Planks", Add<Module>(room + "(Clone)", level).gameObject);
 
     public PluginTests()
     {
@@ -150,7 +147,7 @@ public class PluginTests
     {
         NewLevel("LogFloors = true");
         BreakableFloor lobby = Floor("Lobby");
-        Floor(null);
+        Add<BreakableFloor>("Planks", level);
         lobby.TriggerImpulse();
         lobby.TriggerImpulse();
         string log = Log.ToString();
